@@ -461,7 +461,7 @@ namespace com.soldanix.sagetv.encoding
 			{
 				using(MethodLogContext logMethod = new MethodLogContext(Log, MethodBase.GetCurrentMethod().Name))
 				{
-	    			using(Socket socket = new Socket(AddressFamily.Unspecified, SocketType.Stream, ProtocolType.Tcp))
+	    			using(Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
 	    			{
 			            IPEndPoint iPEndPoint = new IPEndPoint(IPAddress.Any, _encoder.Port);
 			            socket.Bind(iPEndPoint);
