@@ -30,7 +30,7 @@ namespace com.soldanix.myHD.encoding
 		const int MOVEFILE_CREATE_HARDLINK = 0x00000010;
 		const int MOVEFILE_REPLACE_EXISTING = 0x00000001;
 
-		const string myHDSubDir = @"\myhd\";
+		static readonly string myHDSubDir = Path.DirectorySeparatorChar + "myhd" + Path.DirectorySeparatorChar;
 
 		private Controller _controller;
 		
@@ -78,10 +78,9 @@ namespace com.soldanix.myHD.encoding
 				{
 					int lastError;
 
-					// FullName of the parent has no trailing separator unless it is a drive root,
-					// so the name is joined straight on; with drive "X:" the tuner folder is
-					// X:\myhd\ and the link lands at X:\ plus the name.
-					string newsageFilename = MyHDFile.Directory.Parent.FullName + SageFile.Name;
+					// The link lands in the parent of the tuner folder: with drive "X:" the tuner
+					// folder is X:\myhd\ and the link is X:\ plus the name.
+					string newsageFilename = Path.Combine(MyHDFile.Directory.Parent.FullName, SageFile.Name);
 
 					if ( ! MoveFileEx(MyHDFile.FullName, newsageFilename, MOVEFILE_CREATE_HARDLINK | MOVEFILE_REPLACE_EXISTING) )
 					{

@@ -2,6 +2,7 @@ namespace com.soldanix.myHD.encoding
 {
 	using System;
 	using System.Collections;
+	using System.IO;
 	using System.Xml.Serialization;
 	using System.Configuration;
 	using System.Text;
@@ -63,7 +64,7 @@ namespace com.soldanix.myHD.encoding
 
 				_controller = Controller.GetInstance(_myHDExePath, _postMessageDelayMilliseconds, 
 					_preRecordDelayMilliseconds, _postRecordDelayMilliseconds, _postStopDelayMilliseconds, 
-					MyHDVirtualDrive + "\\myhd\\");
+					MyHDVirtualDrive + Path.DirectorySeparatorChar + "myhd" + Path.DirectorySeparatorChar);
 				_controller.Initialize();
 			}
 		}
