@@ -184,6 +184,8 @@ namespace com.soldanix.myHD.encoding
 		{
 			get
 			{
+				// FileInfo keeps the length it read first; the recording grows, so read it anew.
+				this.SageFile.Refresh();
 				return this.SageFile.Length;
 			}
 		}
