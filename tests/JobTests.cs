@@ -160,14 +160,14 @@ namespace com.soldanix.tests
 		{
 			string first = Record("first.mpg");
 			string second = Path.Combine(_folder, "second.mpg");
-			// Channel 9 has no ChannelMap entry, so the tuner is keyed with 9 itself.
-			Assert.Equal("OK", Send("SWITCH 9|" + second));
+			// Channel 94 has no ChannelMap entry, so the tuner is keyed with 9 and 4 themselves.
+			Assert.Equal("OK", Send("SWITCH 94|" + second));
 			string recorded = File.ReadAllText(first);
 			long size = new FileInfo(second).Length;
 			WaitFor(() => new FileInfo(second).Length > size);
 			Assert.Equal(recorded, File.ReadAllText(first));
 			AssertRecordedFrom(_mappedChannel.GetAttribute("myhd"), first);
-			AssertRecordedFrom("9", second);
+			AssertRecordedFrom("94", second);
 
 			string third = Path.Combine(_folder, "third.mpg");
 			Assert.Equal("OK", Send("BUFFER_SWITCH 9|" + third));

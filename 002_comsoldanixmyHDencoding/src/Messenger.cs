@@ -207,7 +207,7 @@ namespace com.soldanix.myHD.encoding
 					case "NUM1":    code = "FD02CF30"; break;
 					case "NUM2":    code = "FC03CF30"; break;
 					case "NUM3":    code = "FB04CF30"; break;
-					case "NUM4":    code = "FB05CF30"; break;
+					case "NUM4":    code = "FA05CF30"; break;
 					case "NUM5":    code = "F906CF30"; break;
 					case "NUM6":    code = "F807CF30"; break;
 					case "NUM7":    code = "F708CF30"; break;
