@@ -138,8 +138,9 @@ namespace com.soldanix.myHD.encoding
 		internal void DeleteHardLink() 
 		{
 			bool deleted = false;
-			// Retries every 75 ms with no limit while the file is in use; a lasting lock makes
-			// this loop forever.
+			int attempts = 0;
+			// Retries every 75 ms while the file is in use; the 40th failure (after 3 seconds) is
+			// thrown, so a lasting lock fails the stop instead of hanging it.
 			while (!deleted)
 			{
 				try 
@@ -152,6 +153,10 @@ namespace com.soldanix.myHD.encoding
 				} 
 				catch (IOException) 
 				{
+					if (++attempts == 40)
+					{
+						throw;
+					}
 					// sleep for a short time
 					Log.DebugFormat("Attempted to delete MyHD hard link.  Sleeping for {0} milliseconds before trying again.", 75);
 					Thread.Sleep(75);
