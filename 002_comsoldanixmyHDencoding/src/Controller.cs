@@ -108,6 +108,7 @@ namespace com.soldanix.myHD.encoding
 				try
 				{
 					filePath = null;
+					_filePath = null;
 
 					// STOP is sent first so a recording still running is ended before the channel
 					// changes.
@@ -156,8 +157,8 @@ namespace com.soldanix.myHD.encoding
 						}
 					}
 
-					// _filePath is null here only if no new file appeared, because StopRecording
-					// clears it after each recording.
+					// _filePath is null here only if no new file appeared, because it was cleared
+					// above.
 					if ( _filePath == null )
 					{
 						Log.Error("Unable to find MyHD recording file.");
