@@ -221,6 +221,7 @@ namespace com.soldanix.myHD.encoding
 				{
 					this.Messenger.SendMessage(MessageCode.POWER);
 					Log.Info("MyHD sent \"Power Off\" command.");
+					_myHDProcess.Close();
 				}				
 			}
 		}
