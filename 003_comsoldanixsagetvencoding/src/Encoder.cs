@@ -368,8 +368,8 @@ namespace com.soldanix.sagetv.encoding
     				{
 						_continue = true;
 						
-						// Close the stream automatically on exit, this might cause the socket to close, too
-						using (Stream stream = new NetworkStream(_socket))
+						// Close the stream automatically on exit; it owns the socket, so this closes the socket, too
+						using (Stream stream = new NetworkStream(_socket, true))
 						{
 							// Close the reader automatically on exit, this will close the stream, too
 							using(StreamReader reader = new StreamReader(stream))
