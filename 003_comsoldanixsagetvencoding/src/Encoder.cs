@@ -472,12 +472,14 @@ namespace com.soldanix.sagetv.encoding
 			            
 			            try
 			            {
-				            while(this._continue)
+				            // Held from each check of _continue until Monitor.Wait releases it, so neither a
+				            // connection's nor Stop's pulse can come before the wait and be lost.
+				            lock(this)
 				            {
-				            	AsyncCallback callback = new AsyncCallback(OnConnect);
-				                socket.BeginAccept(callback, socket);
-				                lock(this)
-				                {
+					            while(this._continue)
+					            {
+					            	AsyncCallback callback = new AsyncCallback(OnConnect);
+					                socket.BeginAccept(callback, socket);
 				                	if (loggedStartup)
 				                	{
 				                		loggedStartup = false;
