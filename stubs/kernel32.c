@@ -6,11 +6,17 @@
 #include <errno.h>
 #include <unistd.h>
 
+#define DDD_REMOVE_DEFINITION 0x2
 #define MOVEFILE_REPLACE_EXISTING 0x1
 
-/* Makes device (e.g. "X:") a symbolic link to the folder target, replacing an earlier link. */
+/* Makes device (e.g. "X:") a symbolic link to the folder target, replacing an earlier link; with
+ * DDD_REMOVE_DEFINITION removes the link. */
 int DefineDosDevice(int flags, const char *device, const char *target)
 {
+	if (flags & DDD_REMOVE_DEFINITION)
+	{
+		return unlink(device) == 0;
+	}
 	unlink(device);
 	return symlink(target, device) == 0;
 }

@@ -52,6 +52,7 @@ namespace com.soldanix.myHD.encoding
 		[DllImport("kernel32.dll", SetLastError=true)]
 		static extern bool DefineDosDevice(int dwFlags, string lpDeviceName, string lpTargetPath);
 		const uint DDD_NO_BROADCAST_SYSTEM      = 0x000000008;
+		const int DDD_REMOVE_DEFINITION         = 0x000000002;
 
 		private string MyHDVirtualDrive { get {return _myHDVirtualDrive; } }
 		/// <summary>
@@ -177,6 +178,13 @@ namespace com.soldanix.myHD.encoding
 				DeleteHardLink();
 
 				Log.InfoFormat("Stopped recording:\n\tSage Channel={0}\n\tSage File={1}\n\tMyHD Channel={2}\n\tMyHD File={3}", SageChannel, SageFile.FullName, MyHDChannel, MyHDFile.FullName);
+			}
+
+			// Removes the drive mapping that Start made (it read _sageDirectory for it), so
+			// mappings do not pile up.
+			if (_sageDirectory != null)
+			{
+				DefineDosDevice(DDD_REMOVE_DEFINITION, MyHDVirtualDrive, _sageDirectory.FullName);
 			}
 		}
 
