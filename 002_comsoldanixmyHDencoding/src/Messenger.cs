@@ -157,8 +157,9 @@ namespace com.soldanix.myHD.encoding
 					// -1 asks for the maximum backlog.
 					passiveSocket.Listen(-1);
 
-					// The passive socket is left open after the one connection is accepted.
+					// The passive socket is closed once the one connection is accepted.
 					Socket activeSocket = passiveSocket.Accept();  // blocking call
+					passiveSocket.Close();
 					_messenger.Socket = activeSocket;
 				}
 			}
