@@ -48,13 +48,10 @@ namespace com.soldanix.sagetv.encoding
 			string[] encoderMessages = Enum.GetNames(typeof(Encoder.EncoderMessage));
 			
 			Hashtable messageHandlers = new Hashtable();
-			Assembly assembly =  Assembly.GetCallingAssembly();
 			
 			foreach(string encoderMessage in encoderMessages)
 			{
-				Type type = typeof(Encoder);
-				MethodInfo methodInfo = type.GetMethod(encoderMessage, BindingFlags.Instance | BindingFlags.NonPublic);
-				messageHandlers.Add(encoderMessage, methodInfo);
+				messageHandlers.Add(encoderMessage, typeof(Encoder).GetMethod(encoderMessage, BindingFlags.Instance | BindingFlags.NonPublic));
 			}
 			
 			return messageHandlers;
@@ -296,8 +293,7 @@ namespace com.soldanix.sagetv.encoding
 						if (index >=0)
 						{
 							encoderMessage = request.Substring(0, index);
-							string params_exp = request.Substring(index + 1);
-							parameters = params_exp.Split('|');
+							parameters = request.Substring(index + 1).Split('|');
 						}
 		                else
 						{
@@ -400,10 +396,8 @@ namespace com.soldanix.sagetv.encoding
 											else
 											{
 												// Process the message, and send result back to SageTV
-												string responseString = null;
 												Log.Debug(requestString);
-												responseString = _encoder.ProcessRequest(requestString);
-												writer.WriteLine(responseString);
+												writer.WriteLine(_encoder.ProcessRequest(requestString));
 												writer.Flush();
 											}
 										}
@@ -463,12 +457,11 @@ namespace com.soldanix.sagetv.encoding
 				{
 	    			using(Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
 	    			{
-			            IPEndPoint iPEndPoint = new IPEndPoint(IPAddress.Any, _encoder.Port);
-			            socket.Bind(iPEndPoint);
+			            socket.Bind(new IPEndPoint(IPAddress.Any, _encoder.Port));
 			            socket.Blocking = true;
 			            socket.Listen(-1);
 			            
-			            bool loggedStartup = true;
+			            bool logStartup = true;
 			            
 			            try
 			            {
@@ -478,11 +471,10 @@ namespace com.soldanix.sagetv.encoding
 				            {
 					            while(this._continue)
 					            {
-					            	AsyncCallback callback = new AsyncCallback(OnConnect);
-					                socket.BeginAccept(callback, socket);
-				                	if (loggedStartup)
+					                socket.BeginAccept(new AsyncCallback(OnConnect), socket);
+				                	if (logStartup)
 				                	{
-				                		loggedStartup = false;
+				                		logStartup = false;
 				                		Log.Info("Began listening for SageTV encoder requests.");
 				                	}
 
