@@ -13,11 +13,9 @@ namespace com.soldanix.common{
 			// mscorlib. An unresolved name yields null and the serializer constructor throws.
 			System.Type t = System.Type.GetType(typename);
 			System.Xml.Serialization.XmlSerializer ser = new System.Xml.Serialization.XmlSerializer(t);
-			object ret = null;
 			// The section element's name must match the root element the serializer expects for
 			// that type.
-			ret = ser.Deserialize(new XmlNodeReader(section));
-			return ret;
+			return ser.Deserialize(new XmlNodeReader(section));
 		}
 	}
 }
