@@ -94,8 +94,7 @@ namespace com.soldanix.myHD.encoding
 		{
 			// Builds the enum name from one digit, e.g. "7" gives NUM7; a non-digit character
 			// makes Enum.Parse throw.
-			string sDigitMessageCode = "NUM" + digit;
-			return (MessageCode) Enum.Parse(typeof(MessageCode), sDigitMessageCode); 
+			return (MessageCode) Enum.Parse(typeof(MessageCode), "NUM" + digit); 
 		}
 
 		public Messenger Messenger { get { return _messenger; } }
