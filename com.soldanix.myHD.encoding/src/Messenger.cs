@@ -108,8 +108,8 @@ namespace com.soldanix.myHD.encoding
 				{
 					_serverSocket = value;
 					
-					NetworkStream serverSocketStream = new NetworkStream(_serverSocket);
-					_serverStreamWriter = new StreamWriter(serverSocketStream);
+					_serverSocketStream = new NetworkStream(_serverSocket);
+					_serverStreamWriter = new StreamWriter(_serverSocketStream);
 
 					// Raised on the listener thread; Controller's handler locks the messenger to
 					// wake Initialize.
@@ -179,14 +179,14 @@ namespace com.soldanix.myHD.encoding
 			Thread.Sleep(milliseconds);
 		}
 
-		private void WriteMessage(string MessageCode)
+		private void WriteMessage(string message)
 		{
 			if (_serverStreamWriter == null)
 			{
 				throw new NotConnectedException();
 			}
 
-			_serverStreamWriter.WriteLine(MessageCode);
+			_serverStreamWriter.WriteLine(message);
 			_serverStreamWriter.Flush();
 		}
 
@@ -194,11 +194,11 @@ namespace com.soldanix.myHD.encoding
 		/// Each command is written as one line "code 00 NAME MIT", then waits WaitAfterMessage so
 		/// commands are not sent faster than the program handles them.
 		/// </summary>
-		public void SendMessage(MessageCode MessageCode)
+		public void SendMessage(MessageCode messageCode)
 		{
 			using (MethodLogContext mcLog = new MethodLogContext(Log, MethodBase.GetCurrentMethod().Name))
 			{
-				string command = MessageCode.ToString();
+				string command = messageCode.ToString();
 				string code = null;
 
 				switch(command)
